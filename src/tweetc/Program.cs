@@ -204,12 +204,13 @@ namespace tweetc
                         case "-d":
                             ApiMethods.Add(GetMessages);
                             return;
-                        // An unknown option also ends the scan; if nothing was added, the default
-                        // timelines below still run.
+                        // An unknown option also ends the scan, through the break after this switch;
+                        // if nothing was added, the default timelines below still run.
                         default:
                             Console.WriteLine(string.Format("{0} not recognized", token));
-                            return;
+                            break;
                     }
+                    break;
                 }
                 else
                 {
@@ -255,7 +256,7 @@ namespace tweetc
                     {
                         try
                         {
-				        var request = CreateWebRequest("https://twitter.com/statuses/update.xml");
+				        var request = CreateWebRequest(Settings.Default.ServiceUrl + "statuses/update.xml");
 				        request.Method = "POST";
 				        request.ContentType = "application/x-www-form-urlencoded";
 				        var update = Encoding.ASCII.GetBytes("status=" + HttpUtility.UrlEncode(MessageArg));
@@ -356,7 +357,7 @@ namespace tweetc
         {
             return Get(
                 "Friends",
-                "https://twitter.com/statuses/friends_timeline.xml",
+                Settings.Default.ServiceUrl + "statuses/friends_timeline.xml",
                 delegate { return Settings.Default.LastFriendsId; },
                 delegate (string id) {Settings.Default.LastFriendsId = id; });
         }
@@ -365,7 +366,7 @@ namespace tweetc
         {
             return Get(
                 "Mentions",
-                "https://twitter.com/statuses/mentions.xml",
+                Settings.Default.ServiceUrl + "statuses/mentions.xml",
                 delegate { return Settings.Default.LastMentionId; },
                 delegate (string id) { Settings.Default.LastMentionId = id; });
         }
@@ -374,7 +375,7 @@ namespace tweetc
         {
             return Get(
                 "Messages",
-                "https://twitter.com/direct_messages.xml",
+                Settings.Default.ServiceUrl + "direct_messages.xml",
                 delegate { return Settings.Default.LastDirectId; },
                 delegate (string id) { Settings.Default.LastDirectId = id; });
         }
