@@ -141,7 +141,7 @@ namespace tweetc.Tests
                 session.Run(Bob, text);
             var output = session.Run(Alice, "-f2").Output;
             Assert.DoesNotContain("first", output);
-            Assert.True(output.IndexOf("second") < output.IndexOf("third") && output.IndexOf("second") > 0, output);
+            Assert.Matches(@"bob +second\n(.|\n)*bob +third\n", output);
         }
 
         [Fact]
@@ -187,7 +187,7 @@ namespace tweetc.Tests
             session.Run(Bob, "Hi");
             var (exit, output) = session.Run("alice:wrong", "-f");
             Assert.NotEqual(0, exit);
-            Assert.DoesNotContain("Hi", output);
+            Assert.DoesNotContain("bob", output);
         }
 
         [Fact]
