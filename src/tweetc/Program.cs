@@ -184,7 +184,7 @@ namespace tweetc
                     // The first two characters pick the timeline and any digits after them become
                     // the count, so "-f50" gives "-f" and 50. A suffix that is not a positive
                     // integer leaves CountArg unchanged.
-                    var parsedToken = token.Substring(0, 2);
+                    var parsedToken = token.Substring(0, Math.Min(2, token.Length));
                     if (token.Length > 2)
                     {
                         int count;
@@ -263,7 +263,7 @@ namespace tweetc
 				        request.ContentLength = update.Length;
 				        using (var stream = request.GetRequestStream())
                             stream.Write(update, 0, update.Length);
-				        request.GetResponse();
+				        request.GetResponse().Close();
                         }
                         catch
                         {
@@ -272,11 +272,11 @@ namespace tweetc
                         }
                         finally
 			            {
-                            // Setting Wait in finally releases the main thread's wait whether the
-                            // post succeeds or fails.
+                            // Wait is set below, only after a successful post, so a failure ends
+                            // the process before the main thread goes on.
                             Console.ResetColor();
-				            Wait.Set();
 			            }
+				        Wait.Set();
                     });
                 WaitForIt();
                 // Pauses two seconds after the post before the timelines are fetched.
@@ -289,7 +289,7 @@ namespace tweetc
             foreach (var apiMethod in ApiMethods)
             {
                 // This is written on the pool thread and read only after WaitForIt returns.
-                // Wait.Set in the finally block orders the two.
+                // Wait.Set after the try orders the two, and is skipped when the call fails.
                 IEnumerable<Status> statuses = null;
                 ThreadPool.QueueUserWorkItem(
                     delegate(object m)
@@ -311,8 +311,8 @@ namespace tweetc
                         finally
                         {
 						    Console.ResetColor();
-						    Wait.Set();
                         }
+					    Wait.Set();
                     }, apiMethod);
 
                 WaitForIt();
@@ -522,14 +522,16 @@ namespace tweetc
             while (!enter)
             {
                 // Keys are intercepted so the typed characters never echo. Backspace erases one
-                // asterisk, and the buffer shrinks only when it is not empty.
+                // asterisk and shrinks the buffer, only when it is not empty.
                 var key = Console.ReadKey(intercept: true);
                 switch (key.Key)
                 {
                     case ConsoleKey.Backspace:
-                        Console.Write("\b \b");
                         if (sb.Length > 0)
+                        {
+                            Console.Write("\b \b");
                             sb.Remove(sb.Length - 1, 1);
+                        }
                         break;
                     case ConsoleKey.Enter:
                         Console.WriteLine();

@@ -40,6 +40,9 @@ namespace StatusService
                     if (user == null)
                     {
                         response.StatusCode = 401;
+                        // Closing the connection sends the signed-in retry on a new one; the listener may
+                        // drop this one after a 401, even while the client reuses it.
+                        response.KeepAlive = false;
                         response.AddHeader("WWW-Authenticate", "Basic realm=\"StatusService\"");
                         continue;
                     }

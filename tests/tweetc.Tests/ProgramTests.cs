@@ -168,6 +168,7 @@ namespace tweetc.Tests
             var output = session.Run(Alice, "-x", "not posted").Output;
             Assert.Matches(@"^-x not recognized\nMessages\.*\nbob +psst\n(.|\n)*Mentions\.*\nbob +@alice hi\n(.|\n)*Friends\.*\nbob +@alice hi\n", output);
             Assert.DoesNotContain("not posted", session.Run(Bob, "-f").Output);
+            Assert.Matches(@"^- not recognized\nMessages\.*\nNo new updates\n", session.Run(Alice, "-").Output);
         }
 
         [Fact]
@@ -188,6 +189,7 @@ namespace tweetc.Tests
             var (exit, output) = session.Run("alice:wrong", "-f");
             Assert.NotEqual(0, exit);
             Assert.DoesNotContain("bob", output);
+            Assert.DoesNotContain("No new updates", output);
         }
 
         [Fact]
