@@ -498,8 +498,7 @@ namespace tweetc
             // The parts are taken as weekday, month, day, time, offset and year. The offset is
             // ignored and GMT is appended, so Parse returns local time, comparable with
             // DateTime.Now.
-            var d = DateTime.Parse(string.Format("{0} {1} {2} {3} GMT", parts[1], parts[2], parts[5], parts[3]), CultureInfo.InvariantCulture);
-            return d;
+            return DateTime.Parse(string.Format("{0} {1} {2} {3} GMT", parts[1], parts[2], parts[5], parts[3]), CultureInfo.InvariantCulture);
         }
 
         private static string RelativeTime(DateTime date)
